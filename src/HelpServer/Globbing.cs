@@ -191,7 +191,7 @@ namespace HelpServer
             else
             {
               var next = chars[i];
-              pattern.Append(next);
+              pattern.Append(ch).Append(next);
             }
             continue;
 
@@ -230,7 +230,7 @@ namespace HelpServer
     {
       // The regex is built once, on first use, and an invalid translation throws ArgumentException
       // here.
-      get { return _pattern ?? (_pattern = new Regex('^' + this.Translated + '$', _options)); }
+      get { return _pattern ?? (_pattern = new Regex("^(?:" + this.Translated + ")$", _options)); }
     }
 
     public bool IsValid

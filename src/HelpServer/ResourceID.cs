@@ -37,7 +37,7 @@ namespace HelpServer
 
     public override int GetHashCode()
     {
-      return (Name.GetHashCode() * 31) + (Extension.GetHashCode() * 17) + Type.GetHashCode();
+      return (StringComparer.InvariantCultureIgnoreCase.GetHashCode(FileName) * 31) + Type.GetHashCode();
     }
 
     public override string ToString() { return string.Format("{0} ({1})", FileName, Type); }
