@@ -22,10 +22,13 @@ namespace HelpServer
     public SimpleHttpServer(int port, ProcessDelegate process)
     {
       _process = process;
-      _listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
+      BaseAddress = new Uri(string.Format("http://localhost:{0}/", port));
+      _listener.Prefixes.Add(BaseAddress.ToString());
       _listener.Start();
       Task.Run(() => Listen());
     }
+
+    public Uri BaseAddress { get; }
 
     private async Task Listen()
     {

@@ -41,13 +41,12 @@ namespace HelpServer
         }
       }
 
-      BaseAddress = new Uri(string.Format("http://localhost:{0}/", port));
       _server = new SimpleHttpServer(port, Process);
     }
 
     public SpotlightHelpType HelpType { get; }
 
-    public Uri BaseAddress { get; }
+    public Uri BaseAddress { get { return _server.BaseAddress; } }
 
     private async Task<bool> Process(SimpleHttpServer.ServerRequestContext context)
     {
