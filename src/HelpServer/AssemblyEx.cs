@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -65,10 +66,19 @@ namespace HelpServer
     {
       string destination = assembly.VersionedTempFile(targetID ?? sourceID);
       // With useExisting, a file already in the versioned folder is kept. A new product version
-      // gets a new folder, and so a fresh copy.
+      // gets a new folder, and so a fresh copy. A failed copy is deleted, so no later call keeps it.
       if (!useExisting || !File.Exists(destination))
         using (var stream = new FileStream(destination, FileMode.Create))
-          assembly.CopyResourceToStream(sourceID, stream);
+          try
+          {
+            assembly.CopyResourceToStream(sourceID, stream);
+          }
+          catch
+          {
+            stream.Dispose();
+            File.Delete(destination);
+            throw;
+          }
 
       return destination;
     }
@@ -109,13 +119,21 @@ namespace HelpServer
     public static Process FindExistingProcess(this Assembly assembly, ResourceID id)
     {
       // The name test runs first, so MainModule is read only for processes whose name matches.
-      // MainModule can throw for a process this one cannot inspect.
+      // A process this one cannot inspect is skipped.
       return (from process in Process.GetProcesses()
               where
                 string.Equals(process.ProcessName, id.Name, StringComparison.InvariantCultureIgnoreCase) &&
-                string.Equals(process.MainModule.FileName, assembly.VersionedTempFile(id), StringComparison.InvariantCultureIgnoreCase) &&
+                string.Equals(MainModuleFileName(process), assembly.VersionedTempFile(id), StringComparison.InvariantCultureIgnoreCase) &&
                 !process.HasExited
               select process).FirstOrDefault();
+    }
+
+    private static string MainModuleFileName(Process process)
+    {
+      // MainModule throws for a process of another user, elevation or bitness, and for one that has exited.
+      try { return process.MainModule.FileName; }
+      catch (Win32Exception) { return null; }
+      catch (InvalidOperationException) { return null; }
     }
 
     public static string VersionedTempFolder(this Assembly assembly)

@@ -56,7 +56,13 @@ namespace InstallerHelpViewer {
                 string libraryPath = Path.Combine(Path.GetDirectoryName(assembly.Location), libraryID.FileName);
                 if (!File.Exists(libraryPath)) {
                     using (FileStream stream = File.Create(libraryPath)) {
-                        assembly.CopyResourceToStream(libraryID, stream);
+                        try {
+                            assembly.CopyResourceToStream(libraryID, stream);
+                        } catch {
+                            stream.Dispose();
+                            File.Delete(libraryPath);
+                            throw;
+                        }
                     }
                 }
             }
