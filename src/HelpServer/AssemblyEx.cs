@@ -66,21 +66,27 @@ namespace HelpServer
     {
       string destination = assembly.VersionedTempFile(targetID ?? sourceID);
       // With useExisting, a file already in the versioned folder is kept. A new product version
-      // gets a new folder, and so a fresh copy. A failed copy is deleted, so no later call keeps it.
+      // gets a new folder, and so a fresh copy.
       if (!useExisting || !File.Exists(destination))
-        using (var stream = new FileStream(destination, FileMode.Create))
-          try
-          {
-            assembly.CopyResourceToStream(sourceID, stream);
-          }
-          catch
-          {
-            stream.Dispose();
-            File.Delete(destination);
-            throw;
-          }
+        assembly.CopyResourceToFile(sourceID, destination);
 
       return destination;
+    }
+
+    internal static void CopyResourceToFile(this Assembly assembly, ResourceID id, string path)
+    {
+      // A failed copy is deleted, so no later call takes a partial file for a good one.
+      using (var stream = new FileStream(path, FileMode.Create))
+        try
+        {
+          assembly.CopyResourceToStream(id, stream);
+        }
+        catch
+        {
+          stream.Dispose();
+          File.Delete(path);
+          throw;
+        }
     }
     public static string GetAppfolder(this Assembly assembly)
     {

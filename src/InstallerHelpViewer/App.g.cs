@@ -55,15 +55,7 @@ namespace InstallerHelpViewer {
                 var libraryID = new ResourceID(library, "dll", ResourceID.DllIncludes);
                 string libraryPath = Path.Combine(Path.GetDirectoryName(assembly.Location), libraryID.FileName);
                 if (!File.Exists(libraryPath)) {
-                    using (FileStream stream = File.Create(libraryPath)) {
-                        try {
-                            assembly.CopyResourceToStream(libraryID, stream);
-                        } catch {
-                            stream.Dispose();
-                            File.Delete(libraryPath);
-                            throw;
-                        }
-                    }
+                    assembly.CopyResourceToFile(libraryID, libraryPath);
                 }
             }
 
