@@ -32,12 +32,12 @@ namespace HelpServer
     /// case-insensitivity from any part applies to the whole.
     /// </summary>
     public Globbing(RegexOptions options, params Globbing[] ored)
-      : this(ored.Aggregate(options, (pValue, pGlob) => pValue | pGlob._options), 
+      : this(ored.Aggregate(options, (combined, glob) => combined | glob._options), 
              ored.Length, 
              ored.Select(p => p.Original), 
              ored.Select(p => p.Translated)) { }
 
-    // Single seat constructor
+    // The constructor that all the others call
     private Globbing(RegexOptions options, int count, IEnumerable<string> originals, IEnumerable<string> translated)
     {
       // Several sources are shown as one brace list, so top-level commas inside each source are
